@@ -1,0 +1,12 @@
+using System;
+using System.Threading.Tasks;
+using Newtonsoft.Json.Linq;
+
+namespace Mirevik.Corel.PanelLauncher.Bridge
+{
+    /// <summary>
+    /// Handlers receive the raw payload token and may complete asynchronously with any result
+    /// object.
+    /// </summary>
+    internal delegate Task<Object> HostCommandHandler(JToken payload, HostCommandContext ctx);
+}
