@@ -58,5 +58,10 @@ namespace Mirevik.Corel.PanelLauncher
                 }
             }
         }
+
+        private static void AddFcLayerIfNeeded(dynamic layer, List<object> result)
+        {
+            if (GetFcLayerNumber(layer) > 0) result.Add(layer);
+        }
     }
 }

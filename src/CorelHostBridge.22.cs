@@ -1,5 +1,4 @@
 using System;
-using PanelLauncher.Panel;
 
 namespace Mirevik.Corel.PanelLauncher
 {

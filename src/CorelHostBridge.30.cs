@@ -72,7 +72,7 @@ namespace Mirevik.Corel.PanelLauncher
         private void FinalizeBarcodeGroup(BarcodeGroup group)
         {
             if (group == null || group.Items == null || group.Items.Count == 0) return;
-            var range = SafeDynamic(() => _app.CreateShapeRange());
+            dynamic range = SafeDynamic(() => _app.CreateShapeRange());
             if (range == null)
             {
                 throw new InvalidOperationException("BARCODE_GROUP_CREATE_FAILED: " + group.Name);

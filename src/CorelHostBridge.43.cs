@@ -31,7 +31,7 @@ namespace Mirevik.Corel.PanelLauncher
         // .ToString() and the surrounding scan should never fail on one bad
         // property. Strings come back as the fallback / "unit(N)" rather than exceptions.
 
-        private static string SafeString(Func<string> f, string fallback)
+        private static string SafeString(Func<string> f, string fallback = null)
         {
             // Null or empty counts as a failure too, so callers always get either a real value or
             // the fallback.
@@ -60,6 +60,22 @@ namespace Mirevik.Corel.PanelLauncher
                 // Example: 13 becomes "unit(13)".
                 default: return "unit(" + cdrUnit + ")";
             }
+        }
+
+        private sealed class PageBox
+        {
+            public double X;
+            public double Y;
+            public double Width;
+            public double Height;
+        }
+
+        private sealed class ShapeBox
+        {
+            public double Left;
+            public double Bottom;
+            public double Right;
+            public double Top;
         }
 
         private sealed class BarcodeLayers

@@ -4,7 +4,7 @@ namespace Mirevik.Corel.PanelLauncher
 {
     /// <summary>
     /// Bridges the panel's abstract HostApp to CorelDRAW via late binding on
-    /// an already-bound COM object. Holding the object as 'object' (and
+    /// an already-bound COM object. Holding the object as 'dynamic' (and
     /// invoking through IDispatch at first call) avoids any compile-time
     /// dependency on CorelDRAW's type library.
     /// 
@@ -23,7 +23,7 @@ namespace Mirevik.Corel.PanelLauncher
         private const int MaxId = 1048573;
         private const string DefaultDtPath = "c:\\MimakiTools\\CuttingLink\\CuttingLink\\DT";
 
-        private readonly object _app;
+        private readonly dynamic _app;
 
         public CorelHostBridge(object corelApp)
         {

@@ -149,6 +149,9 @@ namespace Mirevik.Corel.PanelLauncher
     /// </summary>
     internal interface IHostBridge
     {
+        /// <summary>
+        /// Each operation returns a result object for the page instead of raw host objects.
+        /// </summary>
         HostInfo GetHostInfo();
 
         HelloShapesResult CreateHelloShapes(string text, string accentHex);
@@ -172,6 +175,9 @@ namespace Mirevik.Corel.PanelLauncher
 
         DesignerGenerateResult GenerateDesigner(DesignerGenerateRequest request);
 
+        /// <summary>
+        /// Copies arrive as strings, leaving parsing and validation to the implementation.
+        /// </summary>
         OperatorPatchResult ExecuteOperator(string operatorId, string copiesCyan, string copiesRed, string dtPath);
 
         OperatorPatchResult ResetActiveOperator(string operatorId, string dtPath);
