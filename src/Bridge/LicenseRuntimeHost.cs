@@ -231,7 +231,9 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
                 // whole payload is sent as the body.
                 if (inner != null) body = inner;
                 if (body == null) body = new JObject();
-                string url = BandApiBase + apiPath;
+                // MIREVIK_COREL_BAND_API, when set, points the calls at another Band server.
+                string bandApi = Environment.GetEnvironmentVariable("MIREVIK_COREL_BAND_API");
+                string url = (string.IsNullOrEmpty(bandApi) ? BandApiBase : bandApi) + apiPath;
                 string json = body.ToString(Formatting.None);
                 byte[] bytes = Encoding.UTF8.GetBytes(json);
                 HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);

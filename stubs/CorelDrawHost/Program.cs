@@ -25,8 +25,17 @@ namespace CorelDrawHost
         {
             if (args.Length < 1)
             {
-                Console.Error.WriteLine("usage: mono CorelDrawHost.exe <drawing.json>  (then one command envelope per line on stdin)");
+                Console.Error.WriteLine("usage: mono CorelDrawHost.exe <drawing.json> [--band-server]  (then one command envelope per line on stdin)");
                 return 2;
+            }
+
+            // --band-server starts the refusing Band licence server stand-in and points the add-on at it.
+            BandLicenseServer band = null;
+            if (Array.IndexOf(args, "--band-server") >= 0)
+            {
+                band = new BandLicenseServer();
+                Environment.SetEnvironmentVariable("MIREVIK_COREL_BAND_API", band.BaseUrl);
+                Console.Error.WriteLine("Band licence server stand-in: " + band.BaseUrl);
             }
 
             Console.InputEncoding = new UTF8Encoding(false);
@@ -55,6 +64,7 @@ namespace CorelDrawHost
                 }
                 Console.WriteLine(JsonConvert.SerializeObject(response, JsonSettings));
             }
+            if (band != null) band.Dispose();
             return 0;
         }
 
