@@ -86,13 +86,13 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
         /// </summary>
         private static void RegisterAction(HostCommandDispatcher dispatcher, string cmd, Func<JToken, HostCommandContext, object> run)
         {
-            dispatcher.Register(cmd, (payload, ctx) =>
+            Register(dispatcher, cmd, (payload, ctx) =>
             {
                 try
                 {
                     object result = run(payload, ctx);
                     CorelHostBridge.WriteProjectActionLog(cmd, "ok");
-                    return Task.FromResult(result);
+                    return result;
                 }
                 catch (Exception ex)
                 {

@@ -18,7 +18,7 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
         /// Outgoing JSON uses camelCase property names and drops null members, so the page sees
         /// absent keys rather than nulls.
         /// </summary>
-        private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings
+        internal static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings
         {
             ContractResolver = new CamelCasePropertyNamesContractResolver(),
             NullValueHandling = NullValueHandling.Ignore

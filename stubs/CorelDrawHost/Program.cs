@@ -8,19 +8,11 @@ using Mirevik.Corel.PanelLauncher;
 using Mirevik.Corel.PanelLauncher.Bridge;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Newtonsoft.Json.Serialization;
 
 namespace CorelDrawHost
 {
     public static class Program
     {
-        // Serialized as WebViewBridgeHost does: camelCase, nulls left out.
-        private static readonly JsonSerializerSettings JsonSettings = new JsonSerializerSettings
-        {
-            ContractResolver = new CamelCasePropertyNamesContractResolver(),
-            NullValueHandling = NullValueHandling.Ignore
-        };
-
         public static int Main(string[] args)
         {
             if (args.Length < 1)
@@ -62,7 +54,7 @@ namespace CorelDrawHost
                 {
                     response = new HostResponseEnvelope { Id = 0, Ok = false, Error = HostErrorCodes.BadEnvelope, Message = ex.Message };
                 }
-                Console.WriteLine(JsonConvert.SerializeObject(response, JsonSettings));
+                Console.WriteLine(JsonConvert.SerializeObject(response, WebViewBridgeHost.JsonSettings));
             }
             if (band != null) band.Dispose();
             return 0;

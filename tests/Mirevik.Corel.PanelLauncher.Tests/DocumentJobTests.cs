@@ -7,7 +7,7 @@ using Xunit;
 
 public class DocumentJobTests
 {
-    private const string Drawing = @"{ ""name"": ""plate.cdr"", ""unit"": 3, ""page"": { ""width"": 210, ""height"": 148 },
+    internal const string Drawing = @"{ ""name"": ""plate.cdr"", ""unit"": 3, ""page"": { ""width"": 210, ""height"": 148 },
         ""shapes"": [ { ""rectangle"": [30, 110, 90, 60], ""selected"": true },
                       { ""polyline"": [[120, 60], [170, 60], [145, 105]], ""closed"": true, ""selected"": true },
                       { ""rectangle"": [20, 40, 60, 20], ""selected"": false } ] }";

@@ -9,9 +9,6 @@ using Xunit;
 
 public class LicenseTests
 {
-    private const string Drawing = @"{ ""name"": ""plate.cdr"", ""unit"": 3, ""page"": { ""width"": 210, ""height"": 148 },
-        ""shapes"": [ { ""rectangle"": [30, 110, 90, 60], ""selected"": true } ] }";
-
     private static JObject Answer(PanelHarness panel, string cmd, object payload = null)
     {
         return JObject.FromObject(panel.Ok<object>(cmd, payload));
@@ -32,7 +29,7 @@ public class LicenseTests
     [Fact]
     public void EachGeneratedJobUsesADemoRunUntilNoneIsLeft()
     {
-        var panel = new PanelHarness(Program.LoadDrawing(Drawing));
+        var panel = new PanelHarness(Program.LoadDrawing(DocumentJobTests.Drawing));
         panel.Ok<FcLayerProbeResult>("host.createFcLayerFromSelection");
         var job = new { height = "10", thickness = "0.5", dtPath = panel.Dt, rangeStart = "1", rangeEnd = "100" };
         panel.Ok<DesignerGenerateResult>("host.generateDesigner", job);
