@@ -36,7 +36,7 @@ namespace Mirevik.Corel.PanelLauncher
             }
         }
 
-        private static void AppendShapeToHpgl(StringBuilder hpgl, PageBox page, int docUnit, dynamic shape, int depth)
+        private static void AppendShapeToHpgl(StringBuilder hpgl, PageBox page, int docUnit, dynamic shape, int depth, double curveTolerance = 0)
         {
             // Recursion stops below depth 16, so deeply nested groups past that level emit
             // nothing.
@@ -48,18 +48,18 @@ namespace Mirevik.Corel.PanelLauncher
             string appended;
             // A shape with at least one child is treated as a group: only its children are drawn,
             // never its own outline.
-            if (TryAppendChildShapes(hpgl, page, docUnit, shape, depth))
+            if (TryAppendChildShapes(hpgl, page, docUnit, shape, depth, curveTolerance))
             {
                 return;
             }
-            appended = ShapeToHpgl(page, docUnit, shape);
+            appended = ShapeToHpgl(page, docUnit, shape, curveTolerance);
             if (!string.IsNullOrEmpty(appended))
             {
                 hpgl.Append(appended);
             }
         }
 
-        private static bool TryAppendChildShapes(StringBuilder hpgl, PageBox page, int docUnit, dynamic shape, int depth)
+        private static bool TryAppendChildShapes(StringBuilder hpgl, PageBox page, int docUnit, dynamic shape, int depth, double curveTolerance)
         {
             dynamic shapes = null;
             try
@@ -97,7 +97,7 @@ namespace Mirevik.Corel.PanelLauncher
                 // One failing child is logged and skipped so the rest of the group still draws.
                 try
                 {
-                    AppendShapeToHpgl(hpgl, page, docUnit, shapes[i], depth + 1);
+                    AppendShapeToHpgl(hpgl, page, docUnit, shapes[i], depth + 1, curveTolerance);
                 }
                 catch (Exception ex)
                 {
@@ -108,12 +108,12 @@ namespace Mirevik.Corel.PanelLauncher
             return true;
         }
 
-        private static string ShapeToHpgl(PageBox page, int docUnit, dynamic shape)
+        private static string ShapeToHpgl(PageBox page, int docUnit, dynamic shape, double curveTolerance)
         {
             // If curve export throws or yields nothing, the shape falls back to its bounding box.
             try
             {
-                string curveHpgl = ShapeCurveToHpgl(page, docUnit, shape);
+                string curveHpgl = ShapeCurveToHpgl(page, docUnit, shape, curveTolerance);
                 if (!string.IsNullOrEmpty(curveHpgl))
                 {
                     return curveHpgl;

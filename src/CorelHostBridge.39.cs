@@ -7,9 +7,10 @@ namespace Mirevik.Corel.PanelLauncher
     {
         /// <summary>
         /// Returns null when no outline can be obtained; otherwise the result of CurveNodesToHpgl
-        /// on a flattened polyline, or on the raw curve if flattening fails.
+        /// on a flattened polyline (to curveTolerance, in document units, when one is given), or
+        /// on the raw curve if flattening fails.
         /// </summary>
-        private static string ShapeCurveToHpgl(PageBox page, int docUnit, dynamic shape)
+        private static string ShapeCurveToHpgl(PageBox page, int docUnit, dynamic shape, double curveTolerance)
         {
             dynamic curve = null;
             dynamic tmp   = null;
@@ -32,9 +33,10 @@ namespace Mirevik.Corel.PanelLauncher
                 if (curve == null) return null;
 
                 dynamic polyline = null;
-                try { polyline = curve.GetPolyline(128); } catch {}
+                if (curveTolerance > 0) try { polyline = curve.GetPolyline(curveTolerance); } catch {}
+                if (polyline == null) try { polyline = curve.GetPolyline(128); } catch {}
                 if (polyline == null) try { polyline = curve.GetPolyline(64); } catch {}
-                // Falls back to the unflattened curve when both GetPolyline calls fail.
+                // Falls back to the unflattened curve when every GetPolyline call fails.
                 if (polyline == null) polyline = curve;
 
                 return CurveNodesToHpgl(page, docUnit, polyline);

@@ -119,7 +119,7 @@ namespace Mirevik.Corel.PanelLauncher
 
 			// Paths are emitted in the order they were collected from the FC layers.
 			for (int i = 0; i < cutShapes.Count; i++)
-				AppendShapeToHpgl(hp, bounds, pageUnit, cutShapes[i], 0);
+				AppendShapeToHpgl(hp, bounds, pageUnit, cutShapes[i], 0, ConvertMmToDocUnit(curveToleranceMm, pageUnit));
 
             hp.Append("JR0,1,1;");
             hp.Append("JE;");

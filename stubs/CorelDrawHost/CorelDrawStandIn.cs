@@ -351,6 +351,41 @@ namespace CorelDrawHost
             Paths.Add(path);
             return path;
         }
+
+        /// <summary>
+        /// Straight segments stay; each curved one becomes as many equal steps of its parameter as
+        /// keep every chord within resolution of the curve (Wang's bound for a cubic).
+        /// </summary>
+        public Curve GetPolyline(double resolution)
+        {
+            var polyline = new Curve();
+            foreach (SubPath path in Paths)
+            {
+                SubPath flat = polyline.CreateSubPath(path.NodeList[0].PositionX, path.NodeList[0].PositionY);
+                for (int i = 1; i < path.NodeList.Count; i++)
+                {
+                    Node from = path.NodeList[i - 1], to = path.NodeList[i];
+                    if (to.Controls == null)
+                    {
+                        flat.AppendLineSegment(to.PositionX, to.PositionY);
+                        continue;
+                    }
+                    double[] x = { from.PositionX, to.Controls[0], to.Controls[2], to.PositionX };
+                    double[] y = { from.PositionY, to.Controls[1], to.Controls[3], to.PositionY };
+                    double bend = Math.Max(Math.Sqrt(Math.Pow(x[0] - 2 * x[1] + x[2], 2) + Math.Pow(y[0] - 2 * y[1] + y[2], 2)),
+                        Math.Sqrt(Math.Pow(x[1] - 2 * x[2] + x[3], 2) + Math.Pow(y[1] - 2 * y[2] + y[3], 2)));
+                    int steps = Math.Max(1, (int)Math.Ceiling(Math.Sqrt(0.75 * bend / resolution)));
+                    for (int k = 1; k <= steps; k++)
+                    {
+                        double t = (double)k / steps, u = 1 - t;
+                        flat.AppendLineSegment(u * u * u * x[0] + 3 * u * u * t * x[1] + 3 * u * t * t * x[2] + t * t * t * x[3],
+                            u * u * u * y[0] + 3 * u * u * t * y[1] + 3 * u * t * t * y[2] + t * t * t * y[3]);
+                    }
+                }
+                flat.Closed = path.Closed;
+            }
+            return polyline;
+        }
     }
 
     public sealed class SubPath
@@ -364,12 +399,24 @@ namespace CorelDrawHost
         {
             NodeList.Add(new Node { PositionX = x, PositionY = y });
         }
+
+        /// <summary>
+        /// A cubic Bezier segment to (x, y) through the control points (x1, y1) and (x2, y2).
+        /// </summary>
+        internal void AppendCurveSegment(double x1, double y1, double x2, double y2, double x, double y)
+        {
+            NodeList.Add(new Node { PositionX = x, PositionY = y, Controls = new[] { x1, y1, x2, y2 } });
+        }
     }
 
     public sealed class Node
     {
         public double PositionX { get; set; }
         public double PositionY { get; set; }
+        /// <summary>
+        /// The control points of the curved segment that ends here; null after a straight one.
+        /// </summary>
+        internal double[] Controls { get; set; }
     }
 
     /// <summary>

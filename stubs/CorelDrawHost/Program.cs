@@ -63,7 +63,8 @@ namespace CorelDrawHost
         /// <summary>
         /// Builds a stand-in application from a drawing: {"name", "unit", "page": {"width",
         /// "height"}, "shapes": [{"rectangle": [left, top, right, bottom]} or {"polyline": [[x, y],
-        /// ...], "closed"}, each with "selected"]}, in the document's units.
+        /// ...], "closed"}, each with "selected"]}, in the document's units. A polyline point of six
+        /// numbers, [x1, y1, x2, y2, x, y], is a curved segment through two control points.
         /// </summary>
         public static Application LoadDrawing(string json)
         {
@@ -86,7 +87,11 @@ namespace CorelDrawHost
                     Curve curve = app.CreateCurve(document);
                     SubPath path = curve.CreateSubPath((double)points[0][0], (double)points[0][1]);
                     for (int i = 1; i < points.Count; i++)
-                        path.AppendLineSegment((double)points[i][0], (double)points[i][1]);
+                    {
+                        JArray p = (JArray)points[i];
+                        if (p.Count == 6) path.AppendCurveSegment((double)p[0], (double)p[1], (double)p[2], (double)p[3], (double)p[4], (double)p[5]);
+                        else path.AppendLineSegment((double)p[0], (double)p[1]);
+                    }
                     path.Closed = (bool?)item["closed"] ?? false;
                     shape = layer.CreateCurve(curve);
                 }

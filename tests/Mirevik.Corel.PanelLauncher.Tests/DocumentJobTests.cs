@@ -12,9 +12,16 @@ public class DocumentJobTests
                       { ""polyline"": [[120, 60], [170, 60], [145, 105]], ""closed"": true, ""selected"": true },
                       { ""rectangle"": [20, 40, 60, 20], ""selected"": false } ] }";
 
-    private static object Generate(PanelHarness panel, string height = "10", string thickness = "0.5", string dtPath = null, string rangeEnd = "100")
+    private static object Generate(PanelHarness panel, string height = "10", string thickness = "0.5", string dtPath = null, string rangeEnd = "100", string curveToleranceMm = "0.1")
     {
-        return new { height, thickness, dtPath = dtPath ?? panel.Dt, rangeStart = "1", rangeEnd, markShape = "1", curveToleranceMm = "0.1" };
+        return new { height, thickness, dtPath = dtPath ?? panel.Dt, rangeStart = "1", rangeEnd, markShape = "1", curveToleranceMm };
+    }
+
+    private static string GenerateHpgl(string drawing, string curveToleranceMm = "0.1")
+    {
+        var panel = new PanelHarness(Program.LoadDrawing(drawing));
+        panel.Ok<FcLayerProbeResult>("host.createFcLayerFromSelection");
+        return File.ReadAllText(panel.Ok<DesignerGenerateResult>("host.generateDesigner", Generate(panel, curveToleranceMm: curveToleranceMm)).HpglPath);
     }
 
     private static Layer FindLayer(Application app, string name)
@@ -80,6 +87,17 @@ public class DocumentJobTests
         Assert.Equal(8, FindLayer(app, "FC RegisterMark").Shapes.Count);
         var barcode = FindLayer(app, "BarCode").Shapes.Cast<Shape>().Select(s => s.Name).ToList();
         Assert.Equal(new[] { "Text", "BarCode_Top", "BarCode_Right", "BarCode_Bottom", "BarCode_Left", "Flag_Cyan", "Flag_Red" }, barcode);
+    }
+
+    [Fact]
+    public void GenerateFlattensCurvesToTheRequestedTolerance()
+    {
+        // A closed path of two curved segments, the half-circles of a 40 mm circle.
+        string circle = @"{ ""name"": ""disc.cdr"", ""unit"": 3, ""page"": { ""width"": 100, ""height"": 100 }, ""shapes"": [ { ""polyline"": [[30, 50],
+            [30, 76.67, 70, 76.67, 70, 50], [70, 23.33, 30, 23.33, 30, 50]], ""closed"": true, ""selected"": true } ] }";
+        int coarse = GenerateHpgl(circle, "1").Split(',').Length;
+        int fine = GenerateHpgl(circle, "0.01").Split(',').Length;
+        Assert.True(fine > 4 * coarse, coarse + " points at 1 mm, " + fine + " at 0.01 mm");
     }
 
     [Fact]
