@@ -73,26 +73,28 @@ namespace Mirevik.Corel.PanelLauncher
         }
 
         /// <summary>
-        /// Unknown unit codes return the value unchanged. Every case must stay the inverse of the
-        /// same case in DocUnitToMm.
+        /// The codes are CorelDRAW's cdrUnit values; unknown unit codes return the value unchanged.
+        /// Every case must stay the inverse of the same case in DocUnitToMm.
         /// </summary>
         private static double ConvertMmToDocUnit(double mm, int cdrUnit)
         {
             switch (cdrUnit)
             {
-                case 0:  return mm * 2.83464566929;
+                case 0:  return mm * 1e4;
                 case 1:  return mm / 25.4;
-                case 2:  return mm * 39.3700787402;
+                case 2:  return mm / 304.8;
                 case 3:  return mm;
-                case 4:  return mm * 0.23622047244;
-                case 5:  return mm * 0.21176471;
-                case 6:  return mm * 2.6595744681;
-                case 7:  return mm / 10.0;
-                case 8:  return mm / 1000.0;
-                case 9:  return mm / 1e6;
-                case 10: return mm / 304.8;
+                case 4:  return mm / 10.0;
+                case 5:  return mm * 3.7795275591;
+                case 6:  return mm / 1609344.0;
+                case 7:  return mm / 1000.0;
+                case 8:  return mm / 1e6;
+                case 9:  return mm * 2.6595744681;
+                case 10: return mm * 0.5511811024;
                 case 11: return mm / 914.4;
-                case 12: return mm * 3.7795275591;
+                case 12: return mm * 0.23622047244;
+                case 13: return mm * 0.21176471;
+                case 14: return mm * 2.83464566929;
                 default: return mm;
             }
         }
@@ -116,19 +118,21 @@ namespace Mirevik.Corel.PanelLauncher
         {
             switch (cdrUnit)
             {
-                case 0:  return value / 2.83464566929;
+                case 0:  return value / 1e4;
                 case 1:  return value * 25.4;
-                case 2:  return value / 39.3700787402;
+                case 2:  return value * 304.8;
                 case 3:  return value;
-                case 4:  return value / 0.23622047244;
-                case 5:  return value / 0.21176471;
-                case 6:  return value / 2.6595744681;
-                case 7:  return value * 10.0;
-                case 8:  return value * 1000.0;
-                case 9:  return value * 1e6;
-                case 10: return value * 304.8;
+                case 4:  return value * 10.0;
+                case 5:  return value / 3.7795275591;
+                case 6:  return value * 1609344.0;
+                case 7:  return value * 1000.0;
+                case 8:  return value * 1e6;
+                case 9:  return value / 2.6595744681;
+                case 10: return value / 0.5511811024;
                 case 11: return value * 914.4;
-                case 12: return value / 3.7795275591;
+                case 12: return value / 0.23622047244;
+                case 13: return value / 0.21176471;
+                case 14: return value / 2.83464566929;
                 default: return value;
             }
         }

@@ -44,20 +44,23 @@ namespace Mirevik.Corel.PanelLauncher
             // Anything unrecognised falls back to "unit(N)" so we still see the code.
             switch (cdrUnit)
             {
-                case 0:  return "points";
+                // The codes are CorelDRAW's cdrUnit values.
+                case 0:  return "tenth micron";
                 case 1:  return "inch";
-                case 2:  return "mil";
+                case 2:  return "feet";
                 case 3:  return "mm";
-                case 4:  return "pica";
-                case 5:  return "cicero";
-                case 6:  return "didot";
-                case 7:  return "cm";
-                case 8:  return "m";
-                case 9:  return "km";
-                case 10: return "feet";
+                case 4:  return "cm";
+                case 5:  return "pixel";
+                case 6:  return "mile";
+                case 7:  return "m";
+                case 8:  return "km";
+                case 9:  return "didot";
+                case 10: return "agate";
                 case 11: return "yard";
-                case 12: return "pixel";
-                // Example: 13 becomes "unit(13)".
+                case 12: return "pica";
+                case 13: return "cicero";
+                case 14: return "points";
+                // Example: 15 becomes "unit(15)".
                 default: return "unit(" + cdrUnit + ")";
             }
         }

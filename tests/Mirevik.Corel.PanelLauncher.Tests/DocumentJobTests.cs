@@ -101,6 +101,16 @@ public class DocumentJobTests
     }
 
     [Fact]
+    public void CentimetreDocumentCutsTheSameJobAsMillimetres()
+    {
+        string centimetres = @"{ ""name"": ""plate.cdr"", ""unit"": 4, ""page"": { ""width"": 21, ""height"": 14.8 },
+            ""shapes"": [ { ""rectangle"": [3, 11, 9, 6], ""selected"": true },
+                          { ""polyline"": [[12, 6], [17, 6], [14.5, 10.5]], ""closed"": true, ""selected"": true } ] }";
+        Assert.Equal("cm", new PanelHarness(Program.LoadDrawing(centimetres)).Ok<HostInfo>("host.getInfo").Units);
+        Assert.Equal(GenerateHpgl(Drawing), GenerateHpgl(centimetres));
+    }
+
+    [Fact]
     public void ProbesRunWithDiagnosticsOn()
     {
         Environment.SetEnvironmentVariable("MIREVIK_COREL_DIAGNOSTICS", "1");
