@@ -94,6 +94,10 @@ namespace Mirevik.Corel.PanelLauncher
                 delegate
                 {
                     dynamic docPalette = doc.Palette;
+                    // A colour of that name already in the palette is taken rather than added again.
+                    dynamic found = null;
+                    try { found = docPalette.FindColor(colorName); } catch { }
+                    if (found != null) return found;
                     dynamic cmyk = _app.CreateCMYKColor(cyan, magenta, yellow, black);
                     // Naming and saving may fail without stopping the attempt; FindColor then
                     // decides whether it worked.

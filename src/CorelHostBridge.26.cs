@@ -39,7 +39,7 @@ namespace Mirevik.Corel.PanelLauncher
                 {
                     AddShapeToBarcodeGroup(layers.BarCodeRight, CreateFilledRect(layers.Root,
                         right - barHeight,
-                        top - margin - i * step,
+                        top - margin - i * step + barWidth / 2.0,
                         barHeight,
                         barWidth,
                         black));
@@ -63,7 +63,7 @@ namespace Mirevik.Corel.PanelLauncher
                 {
                     AddShapeToBarcodeGroup(layers.BarCodeLeft, CreateFilledRect(layers.Root,
                         left,
-                        bottom + margin + i * step,
+                        bottom + margin + i * step + barWidth / 2.0,
                         barHeight,
                         barWidth,
                         black));

@@ -10,12 +10,12 @@ namespace Mirevik.Corel.PanelLauncher
         /// </summary>
         private static PageBox GetActivePageBox(dynamic doc, int docUnit)
         {
-            // Defaults are 297 x 210 mm at the origin. They stand if both the page and the
-            // document reads fail.
+            // Defaults are 297 x 210 mm at the origin. The size defaults, set last, stand if both
+            // the page and the document reads fail.
             double pageX = 0.0;
             double pageY = 0.0;
-            double pageWidth = ConvertMmToDocUnit(297.0, docUnit);
-            double pageHeight = ConvertMmToDocUnit(210.0, docUnit);
+            double pageWidth = 0.0;
+            double pageHeight = 0.0;
 
             try
             {
@@ -39,6 +39,8 @@ namespace Mirevik.Corel.PanelLauncher
             // Only a zero or negative size is replaced, and the position is never refilled. A page
             // reporting 0 width therefore still gets the document width.
             try { if (pageHeight <= 0) pageHeight = (double)doc.PageHeight; } catch { }
+            if (pageWidth <= 0) pageWidth = ConvertMmToDocUnit(297.0, docUnit);
+            if (pageHeight <= 0) pageHeight = ConvertMmToDocUnit(210.0, docUnit);
 
             return new PageBox { X = pageX, Y = pageY, Width = pageWidth, Height = pageHeight };
         }

@@ -220,7 +220,7 @@ namespace Mirevik.Corel.PanelLauncher
         private void OnCoreWebView2InitializationCompleted(object sender, CoreWebView2InitializationCompletedEventArgs e)
         {
             // A failed initialization can arrive here without OnLoaded seeing an exception, so
-            // both paths call ShowFallback.
+            // both paths call ShowFallback, which shows its text only once.
             if (!e.IsSuccess)
             {
                 PanelLauncherLog.Error("WebView2 CoreWebView2 init not successful.", e.InitializationException);
@@ -572,6 +572,7 @@ namespace Mirevik.Corel.PanelLauncher
 
         private void ShowFallback(Exception ex)
         {
+            if (_webViewFailed) return;
             // Flags are set before cleanup so that ActivateMode and OnLoaded ignore the torn-down
             // control from now on.
             _webViewFailed = true;
