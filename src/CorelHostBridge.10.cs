@@ -1,13 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing.Imaging;
-using System.Drawing.Drawing2D;
 using System.Globalization;
 using System.IO;
 using System.Text;
 using System.Text.RegularExpressions;
-using System.Windows;
-using System.Windows.Forms;
 
 namespace Mirevik.Corel.PanelLauncher
 {

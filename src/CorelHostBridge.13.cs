@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 
 namespace Mirevik.Corel.PanelLauncher
@@ -18,12 +17,12 @@ namespace Mirevik.Corel.PanelLauncher
         /// layer with the highest FC number in best and that number in max. Only a strictly greater
         /// number replaces best, so ties keep the first layer met in this order.
         /// </summary>
-        private static void FindLatestFcLayerInCollection(dynamic? layers, ref int max, ref object? best)
+        private static void FindLatestFcLayerInCollection(dynamic layers, ref int max, ref object best)
         {
             if (layers == null) return;
             try
             {
-                foreach (dynamic? layer in (IEnumerable)layers)
+                foreach (dynamic layer in (IEnumerable)layers)
                 {
                     ConsiderFcLayer(layer, ref max, ref best);
                     FindLatestFcLayerInCollection(SafeDynamic(() => layer.Layers), ref max, ref best);
@@ -41,7 +40,7 @@ namespace Mirevik.Corel.PanelLauncher
                 // them.
                 for (int i = 1; i <= n; i++)
                 {
-                    dynamic? layer = null;
+                    dynamic layer = null;
                     try { layer = layers[i]; }
                     catch { layer = null; }
                     ConsiderFcLayer(layer, ref max, ref best);
@@ -50,7 +49,7 @@ namespace Mirevik.Corel.PanelLauncher
             }
         }
 
-        private static void ConsiderFcLayer(dynamic? layer, ref int max, ref object? best)
+        private static void ConsiderFcLayer(dynamic layer, ref int max, ref object best)
         {
             int num = GetFcLayerNumber(layer);
             if (num > max)
@@ -60,7 +59,7 @@ namespace Mirevik.Corel.PanelLauncher
             }
         }
 
-        private static int GetFcLayerNumber(dynamic? layer)
+        private static int GetFcLayerNumber(dynamic layer)
         {
             // 0 means "not an FC layer"; since max starts from the caller's value, an FC0 layer
             // can only win if max starts below 0.
@@ -77,11 +76,11 @@ namespace Mirevik.Corel.PanelLauncher
             return n;
         }
 
-        private void TrySetLayerColorGreen(dynamic? layer)
+        private void TrySetLayerColorGreen(dynamic layer)
         {
             try
             {
-                dynamic? green = _app.CreateRGBColor(0, 255, 0);
+                dynamic green = _app.CreateRGBColor(0, 255, 0);
                 layer.Color = green;
             }
             catch (Exception ex)
@@ -90,7 +89,7 @@ namespace Mirevik.Corel.PanelLauncher
             }
         }
 
-        private static void TrySetLayerUnlockedVisible(dynamic? layer)
+        private static void TrySetLayerUnlockedVisible(dynamic layer)
         {
             // Each property is set on its own so a failure on Visible still lets Locked be
             // cleared.
@@ -100,7 +99,7 @@ namespace Mirevik.Corel.PanelLauncher
             catch { /* ignore */ }
         }
 
-        private static void TrySetLayerNonPrintable(dynamic? layer)
+        private static void TrySetLayerNonPrintable(dynamic layer)
         {
             try
             {

@@ -1,22 +1,7 @@
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Drawing.Drawing2D;
 using System.IO;
-using System.Linq;
-using System.Management;
-using System.Net.NetworkInformation;
-using System.Runtime.CompilerServices;
 using System.Text;
-using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Media;
-using System.Windows.Threading;
-
-#pragma warning disable CS0612
-#pragma warning disable CS0618
 
 namespace Mirevik.Corel.PanelLauncher
 {

@@ -1,9 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Drawing;
-using System.Linq;
-using System.Management;
-using System.Security.Cryptography;
 using System.Text;
 
 namespace Mirevik.Corel.PanelLauncher

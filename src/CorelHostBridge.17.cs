@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Text;
 
 namespace Mirevik.Corel.PanelLauncher
@@ -97,12 +96,12 @@ namespace Mirevik.Corel.PanelLauncher
                 return false;
             }
 
-            var inkName = SafeString(() => (string)((dynamic)color).SpotColorName, null);
+            var inkName = SafeString(() => (string)color.SpotColorName, null);
             if (string.IsNullOrEmpty(inkName))
             {
                 // When no spot ink name can be read, the general Name is compared instead, so a
                 // colour whose ink name is null or empty can still match.
-                inkName = SafeString(() => (string)((dynamic)color).Name, null);
+                inkName = SafeString(() => (string)color.Name, null);
             }
 
             // The match ignores case, so "MIREVIK" and "mirevik" are treated alike; a null name

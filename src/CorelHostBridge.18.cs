@@ -1,10 +1,4 @@
-using System;
 using System.Globalization;
-using System.Security.Cryptography;
-using Colors = System.Windows.Media.Colors;
-using HAlignment = System.Windows.HorizontalAlignment;
-using HorizontalAlignment = System.Windows.HorizontalAlignment;
-using Newtonsoft.Json;
 
 namespace Mirevik.Corel.PanelLauncher
 {

@@ -1,10 +1,4 @@
 using System;
-using System.Security.AccessControl;
-using System.Security.Principal;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Media;
-using System.Windows.Interop;
 
 namespace Mirevik.Corel.PanelLauncher
 {

@@ -1,8 +1,4 @@
 using System.Collections.Generic;
-using System.Management;
-using System.Runtime;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 
 namespace Mirevik.Corel.PanelLauncher
 {

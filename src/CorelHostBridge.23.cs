@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Windows;
-using Newtonsoft.Json.Linq;
 
 namespace Mirevik.Corel.PanelLauncher
 {

@@ -1,7 +1,3 @@
-using System.Windows;
-using DrawingPoint = System.Windows.Point;
-using Newtonsoft.Json.Linq;
-
 namespace Mirevik.Corel.PanelLauncher
 {
     internal sealed partial class CorelHostBridge : IHostBridge

@@ -1,9 +1,3 @@
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Threading;
-using Newtonsoft.Json.Linq;
-using Newtonsoft.Json;
-
 namespace Mirevik.Corel.PanelLauncher
 {
     internal sealed partial class CorelHostBridge : IHostBridge

@@ -1,11 +1,3 @@
-using System.Collections.Concurrent;
-using System.IO.Ports;
-using System.Management;
-using System.Runtime.CompilerServices;
-using System.Windows;
-using System.Windows.Interop;
-using Microsoft.Web.WebView2.Core;
-
 namespace Mirevik.Corel.PanelLauncher
 {
     internal sealed partial class CorelHostBridge : IHostBridge

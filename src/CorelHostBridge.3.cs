@@ -1,8 +1,5 @@
 using System;
 using System.Globalization;
-using System.Windows;
-using System.Windows.Interop;
-using System.Windows.Threading;
 
 namespace Mirevik.Corel.PanelLauncher
 {

@@ -1,5 +1,3 @@
-using System;
-
 namespace Mirevik.Corel.PanelLauncher
 {
     internal sealed partial class CorelHostBridge : IHostBridge

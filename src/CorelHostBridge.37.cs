@@ -1,5 +1,4 @@
 using System;
-using System.Management;
 
 namespace Mirevik.Corel.PanelLauncher
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
 using System.Text;
 
 namespace Mirevik.Corel.PanelLauncher
@@ -67,7 +66,7 @@ namespace Mirevik.Corel.PanelLauncher
 
             // The drawing's name without its extension goes into the info file. If reading it
             // fails, a fixed fallback name is used.
-            string sourceLayer = SafeString(() => (string)System.IO.Path.GetFileNameWithoutExtension((string)doc.Name), "CorelGeometryProbe");
+            string sourceLayer = SafeString(() => Path.GetFileNameWithoutExtension((string)doc.Name), "CorelGeometryProbe");
             // The invariant culture keeps the slashes and colons in the timestamp whatever the
             // machine's regional settings.
             string timestamp = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);

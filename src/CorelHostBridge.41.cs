@@ -1,9 +1,6 @@
 using System;
 using System.Text;
 using System.IO;
-using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
-using System.Windows;
 
 namespace Mirevik.Corel.PanelLauncher
 {

@@ -1,5 +1,4 @@
 using System;
-using System.Xml.Linq;
 
 namespace Mirevik.Corel.PanelLauncher
 {
@@ -63,7 +62,7 @@ namespace Mirevik.Corel.PanelLauncher
                 byte b = Convert.ToByte(accentHex.Substring(5, 2), 16);
 
                 // Build the RGB color via CreateRGBColor and apply it as a uniform fill.
-                dynamic newColor = ((dynamic)_app).CreateRGBColor(r, g, b);
+                dynamic newColor = _app.CreateRGBColor(r, g, b);
                 shape.Fill.ApplyUniformFill(newColor);
             }
             catch (Exception ex)

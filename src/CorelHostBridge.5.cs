@@ -1,11 +1,7 @@
 using System;
 using System.Globalization;
 using System.IO;
-using System.Linq;
-using System.Management;
 using System.Text;
-using System.Windows;
-using Newtonsoft.Json;
 
 namespace Mirevik.Corel.PanelLauncher;
 
@@ -93,7 +89,7 @@ internal sealed partial class CorelHostBridge : IHostBridge
         File.WriteAllText(hpglPath, hpglText, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));
 
         // Falls back to a fixed name when the document name cannot be read.
-        string docName = SafeString(() => (string)Path.GetFileNameWithoutExtension((string)doc.Name), "CorelSelectionProbe");
+        string docName = SafeString(() => Path.GetFileNameWithoutExtension((string)doc.Name), "CorelSelectionProbe");
         string now = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
         string info = "Infomation,ReceiveTime,SendTime,Filename\r\n0," + now + ",," + docName + "\r\n";
         File.WriteAllText(infoPath, info, new UTF8Encoding(encoderShouldEmitUTF8Identifier: false));

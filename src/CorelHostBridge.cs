@@ -35,14 +35,14 @@ namespace Mirevik.Corel.PanelLauncher
         public HostInfo GetHostInfo()
         {
             var info = new HostInfo();
-            info.AppName = SafeString(() => (string)((dynamic)_app).Name, "CorelDRAW");
+            info.AppName = SafeString(() => (string)_app.Name, "CorelDRAW");
             // Each version part has its own fallback, so a host missing VersionBuild yields
             // "maj.min" rather than failing; e.g. 24, 0 and no build give "24.0".
             info.Version = SafeString(() =>
             {
-                string maj = SafeString(() => ((dynamic)_app).VersionMajor.ToString(), "?");
-                string min = SafeString(() => ((dynamic)_app).VersionMinor.ToString(), "?");
-                string bld = SafeString(() => ((dynamic)_app).VersionBuild.ToString(), null);
+                string maj = SafeString(() => _app.VersionMajor.ToString(), "?");
+                string min = SafeString(() => _app.VersionMinor.ToString(), "?");
+                string bld = SafeString(() => _app.VersionBuild.ToString(), null);
                 return bld == null ? maj + "." + min : maj + "." + min + "." + bld;
             }, "?");
 
@@ -50,7 +50,7 @@ namespace Mirevik.Corel.PanelLauncher
             // which fills placeholders so the panel keeps running.
             try
             {
-                var doc = ((dynamic)_app).ActiveDocument;
+                var doc = _app.ActiveDocument;
                 if (doc == null)
                 {
                     info.DocumentName = "<no active document>";

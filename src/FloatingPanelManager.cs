@@ -1,5 +1,4 @@
 using System;
-using System.Windows;
 using System.Windows.Interop;
 using System.Windows.Media;
 

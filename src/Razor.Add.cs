@@ -1,17 +1,13 @@
 using System;
-using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Threading;
 using System.Xml.Linq;
 using Mirevik.Corel.PanelLauncher.Bridge;
 using Microsoft.Web.WebView2.Core;

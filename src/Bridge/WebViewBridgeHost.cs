@@ -1,9 +1,7 @@
 using System;
-using System.Threading.Tasks;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Newtonsoft.Json;
-using Newtonsoft.Json.Linq;
 using Newtonsoft.Json.Serialization;
 
 namespace Mirevik.Corel.PanelLauncher.Bridge
