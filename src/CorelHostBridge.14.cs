@@ -171,22 +171,19 @@ namespace Mirevik.Corel.PanelLauncher
                 // The palette variable is captured from the open attempt above. A null return here
                 // lets the loop continue to the next attempt.
                 if (palette == null) return null;
-                dynamic pal = palette;
-                return pal.FindColor("mirevik");
+                return palette.FindColor("mirevik");
             }));
 
             attempts.Add(() => TrySpotMethod("palette.Color[1]", detail, () =>
             {
                 if (palette == null) return null;
-                dynamic pal = palette;
-                return pal.Color[1];
+                return palette.Color[1];
             }));
 
             attempts.Add(() => TrySpotMethod("palette.GetColor(1)", detail, () =>
             {
                 if (palette == null) return null;
-                dynamic pal = palette;
-                return pal.GetColor(1);
+                return palette.GetColor(1);
             }));
 
             // Stops at the first attempt with Applied set, so the order of the list sets which

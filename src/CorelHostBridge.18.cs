@@ -61,12 +61,11 @@ namespace Mirevik.Corel.PanelLauncher
         {
             try
             {
-                var selection = range;
-                if (selection != null && (int)selection.Count > 0)
+                if (range != null && (int)range.Count > 0)
                 {
                     // Automation collections are indexed from 1, so this is the first selected
                     // shape.
-                    return selection[1].Layer;
+                    return range[1].Layer;
                 }
             }
             catch

@@ -13,13 +13,12 @@ namespace Mirevik.Corel.PanelLauncher
         /// </summary>
         public HelloShapesResult CreateHelloShapes(string text, string accentHex)
         {
-            dynamic app = _app;
-            dynamic doc = app.ActiveDocument;
+            dynamic doc = _app.ActiveDocument;
             if (doc == null)
             {
                 throw new InvalidOperationException("No active document to write into.");
             }
-            dynamic layer = app.ActiveLayer;
+            dynamic layer = _app.ActiveLayer;
             if (layer == null)
             {
                 throw new InvalidOperationException("Active document has no active layer.");
@@ -44,8 +43,8 @@ namespace Mirevik.Corel.PanelLauncher
             {
                 // When ConvertUnits succeeds it replaces the local conversion results; when it
                 // throws, the values from ConvertMmToDocUnit are kept.
-                widthDoc = (double)app.ConvertUnits(50.0, 3, unit);
-                heightDoc = (double)app.ConvertUnits(20.0, 3, unit);
+                widthDoc = (double)_app.ConvertUnits(widthMm, 3, unit);
+                heightDoc = (double)_app.ConvertUnits(heightMm, 3, unit);
             }
             catch { }
 

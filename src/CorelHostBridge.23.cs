@@ -27,12 +27,12 @@ namespace Mirevik.Corel.PanelLauncher
             return new BarcodeLayers
             {
                 Root = root,
-                BarCodeTop = (BarcodeGroup)CreateBarcodeGroup(root, "BarCode_Top"),
-                BarCodeRight = (BarcodeGroup)CreateBarcodeGroup(root, "BarCode_Right"),
-                BarCodeBottom = (BarcodeGroup)CreateBarcodeGroup(root, "BarCode_Bottom"),
-                BarCodeLeft = (BarcodeGroup)CreateBarcodeGroup(root, "BarCode_Left"),
-                FlagCyan = (BarcodeGroup)CreateBarcodeGroup(root, "Flag_Cyan"),
-                FlagRed = (BarcodeGroup)CreateBarcodeGroup(root, "Flag_Red")
+                BarCodeTop = CreateBarcodeGroup(root, "BarCode_Top"),
+                BarCodeRight = CreateBarcodeGroup(root, "BarCode_Right"),
+                BarCodeBottom = CreateBarcodeGroup(root, "BarCode_Bottom"),
+                BarCodeLeft = CreateBarcodeGroup(root, "BarCode_Left"),
+                FlagCyan = CreateBarcodeGroup(root, "Flag_Cyan"),
+                FlagRed = CreateBarcodeGroup(root, "Flag_Red")
             };
         }
 

@@ -24,13 +24,12 @@ namespace Mirevik.Corel.PanelLauncher
             // margin moves inward from the bottom edge.
             if (markShape == 2)
             {
-                dynamic dynamicLayer = layer;
                 // Each L starts on the edge, turns at a point margin inside the corner, and ends
                 // back on the side edge.
-                DrawLPath(dynamicLayer, left + margin, top, left + margin, top - margin, left, top - margin, outlineWidth, color);
-                DrawLPath(dynamicLayer, right - margin, top, right - margin, top - margin, right, top - margin, outlineWidth, color);
-                DrawLPath(dynamicLayer, left + margin, bottom, left + margin, bottom + margin, left, bottom + margin, outlineWidth, color);
-                DrawLPath(dynamicLayer, right - margin, bottom, right - margin, bottom + margin, right, bottom + margin, outlineWidth, color);
+                DrawLPath(layer, left + margin, top, left + margin, top - margin, left, top - margin, outlineWidth, color);
+                DrawLPath(layer, right - margin, top, right - margin, top - margin, right, top - margin, outlineWidth, color);
+                DrawLPath(layer, left + margin, bottom, left + margin, bottom + margin, left, bottom + margin, outlineWidth, color);
+                DrawLPath(layer, right - margin, bottom, right - margin, bottom + margin, right, bottom + margin, outlineWidth, color);
                 return;
             }
 
@@ -38,22 +37,20 @@ namespace Mirevik.Corel.PanelLauncher
             // directions. That is why the bottom squares start at bottom + margin.
             if (markShape == 3)
             {
-                dynamic dynamicLayer = layer;
-                CreateFilledRect(dynamicLayer, left, top, margin, margin, color);
-                CreateFilledRect(dynamicLayer, right - margin, top, margin, margin, color);
-                CreateFilledRect(dynamicLayer, left, bottom + margin, margin, margin, color);
-                CreateFilledRect(dynamicLayer, right - margin, bottom + margin, margin, margin, color);
+                CreateFilledRect(layer, left, top, margin, margin, color);
+                CreateFilledRect(layer, right - margin, top, margin, margin, color);
+                CreateFilledRect(layer, left, bottom + margin, margin, margin, color);
+                CreateFilledRect(layer, right - margin, bottom + margin, margin, margin, color);
                 return;
             }
 
-            dynamic dynamicLayerDefault = layer;
             // The default corner L is inset by half the stroke so the outer edge of the line sits
             // on the bounds rather than straddling them. For example, a 0.5 mm stroke in a
             // millimetre document puts the path 0.25 mm inside each edge.
-            DrawLPath(dynamicLayerDefault, left + halfStroke, top - halfStroke - margin, left + halfStroke, top - halfStroke, left + halfStroke + margin, top - halfStroke, outlineWidth, color);
-            DrawLPath(dynamicLayerDefault, right - halfStroke - margin, top - halfStroke, right - halfStroke, top - halfStroke, right - halfStroke, top - halfStroke - margin, outlineWidth, color);
-            DrawLPath(dynamicLayerDefault, left + halfStroke, bottom + halfStroke + margin, left + halfStroke, bottom + halfStroke, left + halfStroke + margin, bottom + halfStroke, outlineWidth, color);
-            DrawLPath(dynamicLayerDefault, right - halfStroke - margin, bottom + halfStroke, right - halfStroke, bottom + halfStroke, right - halfStroke, bottom + halfStroke + margin, outlineWidth, color);
+            DrawLPath(layer, left + halfStroke, top - halfStroke - margin, left + halfStroke, top - halfStroke, left + halfStroke + margin, top - halfStroke, outlineWidth, color);
+            DrawLPath(layer, right - halfStroke - margin, top - halfStroke, right - halfStroke, top - halfStroke, right - halfStroke, top - halfStroke - margin, outlineWidth, color);
+            DrawLPath(layer, left + halfStroke, bottom + halfStroke + margin, left + halfStroke, bottom + halfStroke, left + halfStroke + margin, bottom + halfStroke, outlineWidth, color);
+            DrawLPath(layer, right - halfStroke - margin, bottom + halfStroke, right - halfStroke, bottom + halfStroke, right - halfStroke, bottom + halfStroke + margin, outlineWidth, color);
         }
     }
 }

@@ -9,12 +9,12 @@ namespace Mirevik.Corel.PanelLauncher
         /// </summary>
         private void DrawBarcodes(BarcodeLayers layers, int id, double left, double top, double right, double bottom, double heightMm, double thickMm, int docUnit)
         {
-            double step = ConvertMmToDocUnit(4.0 * thickMm, docUnit);
+            double step = ConvertMmToDocUnit(PitchMultiplier * thickMm, docUnit);
             double barHeight = ConvertMmToDocUnit(heightMm, docUnit);
             double barWidth = ConvertMmToDocUnit(thickMm, docUnit);
             // The first slot starts one bar height plus 5 mm in from the corner, so bars on
             // adjacent sides never meet there.
-            double margin = ConvertMmToDocUnit(heightMm + 5.0, docUnit);
+            double margin = ConvertMmToDocUnit(heightMm + ExtraInsetMm, docUnit);
             dynamic black = CreateCmykColor(100, 100, 100, 100);
 
             for (int i = 0; i < 26; i++)

@@ -11,10 +11,10 @@ namespace Mirevik.Corel.PanelLauncher
         {
             // thickUnit is four times the stroke thickness, so the 25-step inset equals 100 ×
             // thickMm. With 0.5 mm, each flag sits 50 mm plus heightMm + 5 mm in from the corner.
-            var thickUnit = ConvertMmToDocUnit(thickMm * 4d, docUnit);
+            var thickUnit = ConvertMmToDocUnit(thickMm * PitchMultiplier, docUnit);
             var flagHeightUnit = ConvertMmToDocUnit(heightMm, docUnit);
             var flagWidthUnit = ConvertMmToDocUnit(thickMm, docUnit);
-            var cornerOffset = ConvertMmToDocUnit(heightMm + 5d, docUnit);
+            var cornerOffset = ConvertMmToDocUnit(heightMm + ExtraInsetMm, docUnit);
             var flagPortionLength = ConvertMmToDocUnit(10d, docUnit);
             var flagMarkerWidth = ConvertMmToDocUnit(3d, docUnit);
             // Cyan and red are pure process colours, so each flag pair prints on its own plate.

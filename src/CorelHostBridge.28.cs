@@ -12,7 +12,7 @@ namespace Mirevik.Corel.PanelLauncher
         /// </summary>
         private void DrawInfoBlock(dynamic layer, dynamic doc, int id, double heightMm, double right, double bottom, int docUnit)
         {
-            double num = ConvertMmToDocUnit(heightMm + 5.0, docUnit);
+            double num = ConvertMmToDocUnit(heightMm + ExtraInsetMm, docUnit);
             // Leading is half the height in points, never below 6; the font size is 78% of that,
             // never below 5.
             double num2 = Math.Max(6.0, MmToPoints(heightMm) / 2.0);

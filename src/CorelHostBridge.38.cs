@@ -45,14 +45,13 @@ namespace Mirevik.Corel.PanelLauncher
                 return;
             }
 
-            string appended;
             // A shape with at least one child is treated as a group: only its children are drawn,
             // never its own outline.
             if (TryAppendChildShapes(hpgl, page, docUnit, shape, depth, curveTolerance))
             {
                 return;
             }
-            appended = ShapeToHpgl(page, docUnit, shape, curveTolerance);
+            string appended = ShapeToHpgl(page, docUnit, shape, curveTolerance);
             if (!string.IsNullOrEmpty(appended))
             {
                 hpgl.Append(appended);

@@ -23,7 +23,7 @@ namespace Mirevik.Corel.PanelLauncher
             try { docUnit = (int)doc.Unit; }
             catch { }
 
-            dynamic spot = ProbeMirevikSpotColor(doc);
+            SpotColorProbe spot = ProbeMirevikSpotColor(doc);
             if (!spot.Applied)
                 throw new InvalidOperationException("SPOT_COLOR_FAILED: " + spot.Detail);
             if (!spot.IsMirevik)

@@ -122,7 +122,7 @@ namespace Mirevik.Corel.PanelLauncher
             string hpglText = hp.ToString();
 
             // ---- 8. Stage and commit to DT -----------------------------
-            string parentName = "." + "mirevik_staging_" + Guid.NewGuid().ToString("N");
+            string parentName = ".mirevik_staging_" + Guid.NewGuid().ToString("N");
             string parentDir = Path.Combine(dtPath, parentName);
             string stagedDir = Path.Combine(parentDir, id.ToString(CultureInfo.InvariantCulture));
             string finalDir = Path.Combine(dtPath, id.ToString(CultureInfo.InvariantCulture));

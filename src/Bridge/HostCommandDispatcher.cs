@@ -52,17 +52,17 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
             if (env == null)
             {
                 // Id 0 is used because a null envelope has no id to echo back.
-                return Fail(0, "BAD_ENVELOPE", "Envelope is null.");
+                return Fail(0, HostErrorCodes.BadEnvelope, "Envelope is null.");
             }
             if (string.IsNullOrEmpty(env.Cmd))
             {
-                return Fail(env.Id, "BAD_ENVELOPE", "Envelope has no 'cmd' field.");
+                return Fail(env.Id, HostErrorCodes.BadEnvelope, "Envelope has no 'cmd' field.");
             }
 
             HostCommandHandler handler;
             if (!_handlers.TryGetValue(env.Cmd, out handler))
             {
-                return Fail(env.Id, "UNKNOWN_CMD", "No handler registered for cmd '" + env.Cmd + "'.");
+                return Fail(env.Id, HostErrorCodes.UnknownCommand, "No handler registered for cmd '" + env.Cmd + "'.");
             }
 
             // Unknown or bad commands are rejected before this point, so they never take a gate
@@ -70,7 +70,7 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
             bool acquired = await _gate.WaitAsync(TimeSpan.FromSeconds(2)).ConfigureAwait(false);
             if (!acquired)
             {
-                return Fail(env.Id, "HANDLER_BUSY", "Dispatcher saturated; rejected '" + env.Cmd + "'.");
+                return Fail(env.Id, HostErrorCodes.HandlerBusy, "Dispatcher saturated; rejected '" + env.Cmd + "'.");
             }
 
             try
@@ -81,7 +81,7 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
             catch (Exception ex)
             {
                 PanelLauncherLog.Error("HostCommandDispatcher: handler '" + env.Cmd + "' threw.", ex);
-                return Fail(env.Id, "BRIDGE_EXCEPTION", ex.Message);
+                return Fail(env.Id, HostErrorCodes.BridgeException, ex.Message);
             }
             finally
             {
