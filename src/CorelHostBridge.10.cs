@@ -142,22 +142,22 @@ namespace Mirevik.Corel.PanelLauncher
             return values != null && !string.IsNullOrEmpty(key) && values.TryGetValue(key, out value) ? value : null;
         }
 
-        private static int ReserveId(Dictionary<string, string> st, int rs, int re, string dtPath)
+        private static int ReserveId(Dictionary<string, string> settings, int rangeStart, int rangeEnd, string dtPath)
         {
-            // A missing or unparsable lastId falls back to rs - 1, which makes rs the first
-            // candidate.
-            int last = NormalizeCounterLast(ParseIntOrDefault(GetSetting(st, "lastId"), rs - 1), rs, re);
-            return FindNextAvailableId(last, rs, re, dtPath);
+            // A missing or unparsable lastId falls back to rangeStart - 1, which makes rangeStart the
+            // first candidate.
+            int last = NormalizeCounterLast(ParseIntOrDefault(GetSetting(settings, "lastId"), rangeStart - 1), rangeStart, rangeEnd);
+            return FindNextAvailableId(last, rangeStart, rangeEnd, dtPath);
         }
 
-        private static int NormalizeCounterLast(int last, int rs, int re)
+        private static int NormalizeCounterLast(int last, int rangeStart, int rangeEnd)
         {
             // A stored value outside the range is treated as "none yet", so the search starts at
             // the range start.
-            return last < rs || last > re ? rs - 1 : last;
+            return last < rangeStart || last > rangeEnd ? rangeStart - 1 : last;
         }
 
-        private static int FindNextAvailableId(int last, int rs, int re, string dtPath)
+        private static int FindNextAvailableId(int last, int rangeStart, int rangeEnd, string dtPath)
         {
             if (string.IsNullOrEmpty(dtPath) || !Directory.Exists(dtPath))
             {
@@ -166,7 +166,7 @@ namespace Mirevik.Corel.PanelLauncher
 
             // The search starts just after the last stored ID, so numbers keep rising until the
             // top of the range is reached.
-            for (int id = last + 1; id <= re; id++)
+            for (int id = last + 1; id <= rangeEnd; id++)
             {
                 if (!DtJobExists(dtPath, id))
                 {
@@ -176,7 +176,7 @@ namespace Mirevik.Corel.PanelLauncher
 
             // When nothing is free above the last ID, the range is searched downward from its end.
             // With range 10..12, last 11, and 12 taken, the result is 10 if it is free.
-            for (int id = re; id >= rs; id--)
+            for (int id = rangeEnd; id >= rangeStart; id--)
             {
                 if (!DtJobExists(dtPath, id))
                 {

@@ -42,23 +42,23 @@ namespace Mirevik.Corel.PanelLauncher
             }
 
             // Identifier is preferred, then FileName; if both are empty or the palette failed to
-            // open, the file path is used, so opened is never empty at the final add.
-            string opened = null;
+            // open, the file path is used, so paletteId is never empty at the final add.
+            string paletteId = null;
             if (palette != null)
             {
-                try { opened = (string)palette.Identifier; } catch { }
-                AddIdentifier(identifiers, opened);
+                try { paletteId = (string)palette.Identifier; } catch { }
+                AddIdentifier(identifiers, paletteId);
                 AddIdentifier(identifiers, SafeString(delegate { return (string)palette.Name; }));
-                if (string.IsNullOrEmpty(opened))
+                if (string.IsNullOrEmpty(paletteId))
                 {
-                    opened = SafeString(delegate { return (string)palette.FileName; });
+                    paletteId = SafeString(delegate { return (string)palette.FileName; });
                 }
             }
-            if (string.IsNullOrEmpty(opened))
+            if (string.IsNullOrEmpty(paletteId))
             {
-                opened = palettePath;
+                paletteId = palettePath;
             }
-            AddIdentifier(identifiers, opened);
+            AddIdentifier(identifiers, paletteId);
 
             foreach (string identifier in identifiers)
             {

@@ -14,22 +14,22 @@ namespace Mirevik.Corel.PanelLauncher
             try
             {
                 var color = create();
-                string reflected = DescribeColor((dynamic)color);
-                bool named = IsAnySpotColor((dynamic)color);
+                string description = DescribeColor((dynamic)color);
+                bool anySpot = IsAnySpotColor((dynamic)color);
                 bool mirevik = IsMirevikSpotColor((dynamic)color);
                 // With requireMirevik, the attempt only succeeds for the "mirevik" ink;
                 // otherwise any spot ink is enough.
-                var applied = requireMirevik ? mirevik : named;
-                detail.Append(method).Append("=").Append(applied ? "ok" : "notSpot(" + reflected + ")").Append("; ");
+                var applied = requireMirevik ? mirevik : anySpot;
+                detail.Append(method).Append("=").Append(applied ? "ok" : "notSpot(" + description + ")").Append("; ");
                 // Detail holds the text of every attempt that shared this builder so far, not only
                 // this one.
                 return new SpotColorProbe { Color = color, Applied = applied, IsMirevik = mirevik, Method = method, Detail = detail.ToString() };
             }
-            catch (Exception method_ex)
+            catch (Exception ex)
             {
                 // A failure is recorded in the shared builder and returned as a probe with no
                 // colour, so the caller can go on to the next method.
-                detail.Append(method).Append("=").Append(method_ex.Message).Append("; ");
+                detail.Append(method).Append("=").Append(ex.Message).Append("; ");
                 return new SpotColorProbe { Color = null, Applied = false, IsMirevik = false, Method = method, Detail = detail.ToString() };
             }
         }
@@ -43,14 +43,14 @@ namespace Mirevik.Corel.PanelLauncher
             try
             {
                 var color = create();
-                string reflected = DescribeColor((dynamic)color);
+                string description = DescribeColor((dynamic)color);
                 bool applied = IsNamedSpotColor((dynamic)color, colorName);
-                detail.Append(method).Append("=").Append(applied ? "ok" : "notSpot(" + reflected + ")").Append("; ");
+                detail.Append(method).Append("=").Append(applied ? "ok" : "notSpot(" + description + ")").Append("; ");
                 return new SpotColorProbe { Color = color, Applied = applied, IsMirevik = IsMirevikSpotColor((dynamic)color), Method = method, Detail = detail.ToString() };
             }
-            catch (Exception method_ex)
+            catch (Exception ex)
             {
-                detail.Append(method).Append("=").Append(method_ex.Message).Append("; ");
+                detail.Append(method).Append("=").Append(ex.Message).Append("; ");
                 return new SpotColorProbe { Color = null, Applied = false, IsMirevik = false, Method = method, Detail = detail.ToString() };
             }
         }

@@ -12,50 +12,50 @@ namespace Mirevik.Corel.PanelLauncher
         /// </summary>
         private void DrawInfoBlock(dynamic layer, dynamic doc, int id, double heightMm, double right, double bottom, int docUnit)
         {
-            double num = ConvertMmToDocUnit(heightMm + ExtraInsetMm, docUnit);
+            double bottomOffset = ConvertMmToDocUnit(heightMm + ExtraInsetMm, docUnit);
             // Leading is half the height in points, never below 6; the font size is 78% of that,
             // never below 5.
-            double num2 = Math.Max(6.0, MmToPoints(heightMm) / 2.0);
-            double num3 = Math.Max(5.0, num2 * 0.78);
-            string text = FormatHeight(heightMm);
-            string value = "ID: " + id.ToString(CultureInfo.InvariantCulture);
-            string value2 = ShortName(SafeString(() => (string)doc.Name, "CorelDRAW"));
-            string text2 = DateString();
-            string text3 = text2 + "/" + text + "/" + value;
-            string text4 = value2 + "\r" + text3;
-            dynamic text5 = null;
+            double leading = Math.Max(6.0, MmToPoints(heightMm) / 2.0);
+            double fontSize = Math.Max(5.0, leading * 0.78);
+            string heightText = FormatHeight(heightMm);
+            string idText = "ID: " + id.ToString(CultureInfo.InvariantCulture);
+            string shortName = ShortName(SafeString(() => (string)doc.Name, "CorelDRAW"));
+            string dateText = DateString();
+            string infoLine = dateText + "/" + heightText + "/" + idText;
+            string labelText = shortName + "\r" + infoLine;
+            dynamic label = null;
             try
             {
-                text5 = layer.CreateArtisticText(0, 0, text4);
+                label = layer.CreateArtisticText(0, 0, labelText);
                 try
                 {
-                    text5.Name = "Text";
+                    label.Name = "Text";
                 }
                 catch
                 {
                 }
-                TryApplyTextFont(text5, "Calibri");
-                TryApplyTextSize(text5, num3);
-                TryApplyTextLeading(text5, num2);
-                TryApplyTextFill(text5, CreateRgbColor(165, 165, 165));
+                TryApplyTextFont(label, "Calibri");
+                TryApplyTextSize(label, fontSize);
+                TryApplyTextLeading(label, leading);
+                TryApplyTextFill(label, CreateRgbColor(165, 165, 165));
                 // Offsets assume one separator char each: "\r" after the name and "/" after the
                 // date and height.
-                int num4 = value2.Length + 1 + text2.Length + 1;
+                int heightStart = shortName.Length + 1 + dateText.Length + 1;
                 // Range example: name "A", date of 10 chars and height "50" give 12..14 for height
                 // and 15..end for the ID.
-                int num5 = num4 + text.Length + 1;
-                TryApplyTextFillRange(text5, num4, num4 + text.Length, CreateRgbColor(139, 0, 0));
-                TryApplyTextFillRange(text5, num5, text4.Length, CreateCmykColor(100, 80, 0, 0));
+                int idStart = heightStart + heightText.Length + 1;
+                TryApplyTextFillRange(label, heightStart, heightStart + heightText.Length, CreateRgbColor(139, 0, 0));
+                TryApplyTextFillRange(label, idStart, labelText.Length, CreateCmykColor(100, 80, 0, 0));
                 try
                 {
                     // The box is read after rotation, so the offset uses the rotated bounds.
-                    text5.Rotate(90);
+                    label.Rotate(90);
                 }
                 catch
                 {
                 }
-                ShapeBox shapeBox = GetShapeBox(text5);
-                TryMoveShapeBy(text5, right - shapeBox.Right, bottom + num - shapeBox.Bottom);
+                ShapeBox shapeBox = GetShapeBox(label);
+                TryMoveShapeBy(label, right - shapeBox.Right, bottom + bottomOffset - shapeBox.Bottom);
             }
             catch (Exception ex)
             {

@@ -80,8 +80,8 @@ namespace Mirevik.Corel.PanelLauncher
             // The page height goes into HpglFrameX and the page width into HpglFrameY, crossed on
             // purpose to match the convention stated in Notes; keep the pairing if these variables
             // are renamed.
-            double hpglFrameHeightMm = Math.Round(DocUnitToHpgl(page.Height, unit), 2);
-            double hpglFrameWidthMm = Math.Round(DocUnitToHpgl(page.Width, unit), 2);
+            double hpglFrameHeight = Math.Round(DocUnitToHpgl(page.Height, unit), 2);
+            double hpglFrameWidth = Math.Round(DocUnitToHpgl(page.Width, unit), 2);
 
             return new GeometryProbeResult
             {
@@ -98,8 +98,8 @@ namespace Mirevik.Corel.PanelLauncher
                 RectBottom = frameY,
                 RectRight = right,
                 RectTop = top,
-                HpglFrameX = hpglFrameHeightMm,
-                HpglFrameY = hpglFrameWidthMm,
+                HpglFrameX = hpglFrameHeight,
+                HpglFrameY = hpglFrameWidth,
                 Notes = "JS candidate follows Illustrator frame convention: X=pageHeight, Y=pageWidth in HPGL units."
             };
         }

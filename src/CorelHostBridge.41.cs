@@ -72,9 +72,9 @@ namespace Mirevik.Corel.PanelLauncher
             // bottom, and the second is the distance from the page's right edge. For example, with
             // page X=0, Width=300 and a point at x=50, y=20, the offsets before unit conversion
             // are 20 and 250.
-            var yMm = Math.Round(DocUnitToHpgl(y - page.Y, docUnit), 2);
-            var xMm = Math.Round(DocUnitToHpgl(page.X + page.Width - x, docUnit), 2);
-            return FormatHpgl(yMm) + "," + FormatHpgl(xMm);
+            var hpglX = Math.Round(DocUnitToHpgl(y - page.Y, docUnit), 2);
+            var hpglY = Math.Round(DocUnitToHpgl(page.X + page.Width - x, docUnit), 2);
+            return FormatHpgl(hpglX) + "," + FormatHpgl(hpglY);
         }
 
         private static string FormatHpgl(double value)

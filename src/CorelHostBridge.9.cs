@@ -80,37 +80,37 @@ namespace Mirevik.Corel.PanelLauncher
             // all use the enlarged page.
             PageBox bounds = GetActivePageBox(doc, pageUnit);	// re-measure after expanding
             double left = bounds.X;
-            double top = bounds.Y;
+            double bottom = bounds.Y;
             double right = bounds.X + bounds.Width;
-            double bottom = bounds.Y + bounds.Height;
+            double top = bounds.Y + bounds.Height;
 
             // ---- 4. FC RegisterMark layer -------------------------------
             dynamic markLayer = GetOrCreateLayer(doc, "FC RegisterMark");
             if (markLayer == null) throw new InvalidOperationException("REGISTER_MARK_LAYER_CREATE_FAILED");
             ClearLayer(markLayer);
 
-            dynamic shapeRange = ProbeNamedSpotColor(doc, "MimakiFCRM", 100, 100, 100, 100);
-            if (!shapeRange.Applied)
-                throw new InvalidOperationException("SPOT_COLOR_FAILED: " + shapeRange.Detail);
+            SpotColorProbe markSpot = ProbeNamedSpotColor(doc, "MimakiFCRM", 100, 100, 100, 100);
+            if (!markSpot.Applied)
+                throw new InvalidOperationException("SPOT_COLOR_FAILED: " + markSpot.Detail);
 
-            DrawCornerMarks(markLayer, left, bottom, right, top, heightMm, thickMm, markShape, pageUnit, shapeRange.Color);
+            DrawCornerMarks(markLayer, left, top, right, bottom, heightMm, thickMm, markShape, pageUnit, markSpot.Color);
 
             // ---- 6. Barcode layers --------------------------------------
             BarcodeLayers layers = PrepareBarcodeLayers(doc);
-            DrawBarcodes(layers, id, left, bottom, right, top, heightMm, thickMm, pageUnit);
-            DrawAxisFlags(layers, left, bottom, right, top, heightMm, thickMm, pageUnit);
-            DrawInfoBlock(layers.Root, doc, id, heightMm, right, top, pageUnit);
+            DrawBarcodes(layers, id, left, top, right, bottom, heightMm, thickMm, pageUnit);
+            DrawAxisFlags(layers, left, top, right, bottom, heightMm, thickMm, pageUnit);
+            DrawInfoBlock(layers.Root, doc, id, heightMm, right, bottom, pageUnit);
 
             // Runs after every barcode, flag and info element has been drawn.
             FinalizeBarcodeGroups(layers);
 
             // ---- 7. Build HPGL payload ----------------------------------
-            double hpY = Math.Round(DocUnitToHpgl(bounds.Height, pageUnit), 2);
-            double hpX = Math.Round(DocUnitToHpgl(bounds.Width, pageUnit), 2);
+            double jsX = Math.Round(DocUnitToHpgl(bounds.Height, pageUnit), 2);
+            double jsY = Math.Round(DocUnitToHpgl(bounds.Width, pageUnit), 2);
             var hp = new StringBuilder();
             hp.Append("IN;");
             hp.Append("IP0,0,1,1;");
-            hp.Append("JS").Append(FormatHpgl(hpY)).Append(",").Append(FormatHpgl(hpX)).Append(";");
+            hp.Append("JS").Append(FormatHpgl(jsX)).Append(",").Append(FormatHpgl(jsY)).Append(";");
 			hp.Append("JD5,5;");
 
 			// Paths are emitted in the order they were collected from the FC layers.
@@ -126,17 +126,17 @@ namespace Mirevik.Corel.PanelLauncher
             string parentDir = Path.Combine(dtPath, parentName);
             string stagedDir = Path.Combine(parentDir, id.ToString(CultureInfo.InvariantCulture));
             string finalDir = Path.Combine(dtPath, id.ToString(CultureInfo.InvariantCulture));
-            string finalBinPath = Path.Combine(finalDir, id.ToString(CultureInfo.InvariantCulture));
+            string finalHpglPath = Path.Combine(finalDir, id.ToString(CultureInfo.InvariantCulture));
             string finalInfoPath = Path.Combine(finalDir, id.ToString(CultureInfo.InvariantCulture) + ".info");
 
             try
             {
                 Directory.CreateDirectory(stagedDir);
-                string stagedBinPath = Path.Combine(stagedDir, id.ToString(CultureInfo.InvariantCulture));
+                string stagedHpglPath = Path.Combine(stagedDir, id.ToString(CultureInfo.InvariantCulture));
                 string stagedInfoPath = Path.Combine(stagedDir, id.ToString(CultureInfo.InvariantCulture) + ".info");
 
                 // UTF-8 is written without a byte-order mark.
-                File.WriteAllText(stagedBinPath, hpglText, new UTF8Encoding(false));
+                File.WriteAllText(stagedHpglPath, hpglText, new UTF8Encoding(false));
                 string docName = SafeString(() => Path.GetFileNameWithoutExtension((string)doc.Name), "CorelDRAW");
                 string now = DateTime.Now.ToString("yyyy/MM/dd HH:mm:ss", CultureInfo.InvariantCulture);
                 // The info file has one header row and one data row; the send time is left empty.
@@ -146,7 +146,7 @@ namespace Mirevik.Corel.PanelLauncher
 
                 // Both staged files must exist and be non-empty before anything is moved into
                 // place.
-                if (!File.Exists(stagedBinPath) || new FileInfo(stagedBinPath).Length <= 0 ||
+                if (!File.Exists(stagedHpglPath) || new FileInfo(stagedHpglPath).Length <= 0 ||
                     !File.Exists(stagedInfoPath) || new FileInfo(stagedInfoPath).Length <= 0)
                     throw new InvalidOperationException("STAGING_FAILED");
                 // The id folder is checked again right before the move, because the reserved id
@@ -182,11 +182,11 @@ namespace Mirevik.Corel.PanelLauncher
             return new DesignerGenerateResult
             {
                 Id = id,
-                HpglPath = finalBinPath,
+                HpglPath = finalHpglPath,
                 InfoPath = finalInfoPath,
                 SourceLayer = "FC",
-                JsX = hpY,
-                JsY = hpX,
+                JsX = jsX,
+                JsY = jsY,
                 CommandCount = hpglText.Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries).Length,
                 ContourCount = CountHpglCommand(hpglText, "PD"),
                 Notes = "Designer generation follows Illustrator barcode/mark payload and writes DT through staging."
