@@ -4,7 +4,6 @@ namespace Mirevik.Corel.PanelLauncher
 {
     internal sealed partial class CorelHostBridge : IHostBridge
     {
-        // ── ScanFcLayerNumbers / TryScanLayerCollection / TryExtractFcNumber ──
         private static void ScanFcLayerNumbers(dynamic doc, ref int max)
         {
             // The document's layers and the active page's layers may overlap; duplicates are
@@ -15,7 +14,7 @@ namespace Mirevik.Corel.PanelLauncher
         private static void TryScanLayerCollection(dynamic layers, ref int max)
         {
             if (layers == null) return;
-            // Сначала как коллекция (foreach)
+            // First as a collection (foreach)
             try
             {
                 // If enumeration throws partway, the Count/index pass below rescans from the
@@ -24,12 +23,12 @@ namespace Mirevik.Corel.PanelLauncher
                 foreach (dynamic layer in (IEnumerable)layers)
                 {
                     TryExtractFcNumber(layer, ref max);
-                    TryScanLayerCollection(SafeDynamic(() => layer.Layers), ref max); // подлисты
+                    TryScanLayerCollection(SafeDynamic(() => layer.Layers), ref max); // sub-layers
                 }
             }
             catch
             {
-                // Затем по Count + индексу
+                // Then by Count and index
                 int count = 0;
                 try { count = (int)layers.Count; } catch { count = 0; }
                 // Indexing runs from 1 to Count inclusive, the collection's own numbering, not
@@ -39,7 +38,7 @@ namespace Mirevik.Corel.PanelLauncher
                     dynamic layer = null;
                     try { layer = layers[i]; } catch { }
                     TryExtractFcNumber(layer, ref max);
-                    TryScanLayerCollection(SafeDynamic(() => layer.Layers), ref max); // подлисты
+                    TryScanLayerCollection(SafeDynamic(() => layer.Layers), ref max); // sub-layers
                 }
             }
         }

@@ -1,7 +1,7 @@
 namespace Mirevik.Corel.PanelLauncher
 {
     /// <summary>
-    /// Implémentation concrète de <see cref="IHostBridge"/> pour CorelDRAW.
+    /// Concrete implementation of <see cref="IHostBridge"/> for CorelDRAW.
     /// </summary>
     internal sealed partial class CorelHostBridge : IHostBridge
     {

@@ -1,9 +1,9 @@
 namespace Mirevik.Corel.PanelLauncher
 {
     /// <summary>
-    /// Bridge éh-specifikus implementáció CorelDRAW számára.
+    /// CorelDRAW-specific bridge implementation.
     /// </summary>
-    sealed partial class CorelHostBridge : IHostBridge
+    internal sealed partial class CorelHostBridge : IHostBridge
     {
         /// <summary>
         /// Best effort: host errors are swallowed, so a failure silently leaves the text unchanged.
@@ -13,7 +13,7 @@ namespace Mirevik.Corel.PanelLauncher
             if (text == null || color == null)
                 return;
 
-            // 1. Az alakzat saját kitöltése
+            // 1. The shape's own fill
             try
             {
                 // The story fill runs only if this throws.
@@ -21,7 +21,7 @@ namespace Mirevik.Corel.PanelLauncher
             }
             catch
             {
-                // 2. A szöveg story kitöltése
+                // 2. The fill of the text story
                 try { text.Text.Story.Fill.ApplyUniformFill(color); } catch { }
             }
         }

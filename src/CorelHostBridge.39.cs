@@ -1,7 +1,7 @@
 namespace Mirevik.Corel.PanelLauncher
 {
     /// <summary>
-    /// CorelDRAW 오브젝트 모델을 통한 IHostBridge 구현체.
+    /// IHostBridge implementation through the CorelDRAW object model.
     /// </summary>
     internal sealed partial class CorelHostBridge : IHostBridge
     {

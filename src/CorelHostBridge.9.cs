@@ -11,16 +11,12 @@ namespace Mirevik.Corel.PanelLauncher
     /// </summary>
     internal sealed partial class CorelHostBridge : IHostBridge
     {
-        // ===================================================================
-        // GENERATE DESIGNER  (FC -> dt1 / inf)
-        // ===================================================================
         public DesignerGenerateResult GenerateDesigner(DesignerGenerateRequest request)
         {
             // A null request is treated as an empty one, so every field falls back to its default
             // below.
             if (request == null) request = new DesignerGenerateRequest();
 
-            // ---- 1. Preconditions ---------------------------------------
             dynamic doc = _app.ActiveDocument;
             if (doc == null) throw new InvalidOperationException("NO_DOCUMENT");
 
@@ -57,14 +53,12 @@ namespace Mirevik.Corel.PanelLauncher
             // reserved or written.
             if (cutShapes.Count <= 0) throw new InvalidOperationException("[NO_MIREVIK_CUT_PATHS] Нет контуров для резки со spot mirevik");
 
-            // ---- 2. Load settings ---------------------------------------
             string settingsPath = SettingsFilePath();
             var settings = LoadSettingsIni(settingsPath);
             // The id is reserved before any drawing because the barcodes, the info block and the
             // output folder and file names all use it.
             int id = ReserveId(settings, rangeStart, rangeEnd, dtPath);
 
-            // ---- 3. Reference geometry: FC page bounds -------------------
             int pageUnit = 3;
             try { pageUnit = (int)doc.Unit; } catch { }
 
@@ -78,13 +72,12 @@ namespace Mirevik.Corel.PanelLauncher
 
             // The page is measured after the expansion so the marks, barcodes and HPGL job size
             // all use the enlarged page.
-            PageBox bounds = GetActivePageBox(doc, pageUnit);	// re-measure after expanding
+            PageBox bounds = GetActivePageBox(doc, pageUnit);
             double left = bounds.X;
             double bottom = bounds.Y;
             double right = bounds.X + bounds.Width;
             double top = bounds.Y + bounds.Height;
 
-            // ---- 4. FC RegisterMark layer -------------------------------
             dynamic markLayer = GetOrCreateLayer(doc, "FC RegisterMark");
             if (markLayer == null) throw new InvalidOperationException("REGISTER_MARK_LAYER_CREATE_FAILED");
             ClearLayer(markLayer);
@@ -95,7 +88,6 @@ namespace Mirevik.Corel.PanelLauncher
 
             DrawCornerMarks(markLayer, left, top, right, bottom, heightMm, thickMm, markShape, pageUnit, markSpot.Color);
 
-            // ---- 6. Barcode layers --------------------------------------
             BarcodeLayers layers = PrepareBarcodeLayers(doc);
             DrawBarcodes(layers, id, left, top, right, bottom, heightMm, thickMm, pageUnit);
             DrawAxisFlags(layers, left, top, right, bottom, heightMm, thickMm, pageUnit);
@@ -104,24 +96,22 @@ namespace Mirevik.Corel.PanelLauncher
             // Runs after every barcode, flag and info element has been drawn.
             FinalizeBarcodeGroups(layers);
 
-            // ---- 7. Build HPGL payload ----------------------------------
             double jsX = Math.Round(DocUnitToHpgl(bounds.Height, pageUnit), 2);
             double jsY = Math.Round(DocUnitToHpgl(bounds.Width, pageUnit), 2);
             var hp = new StringBuilder();
             hp.Append("IN;");
             hp.Append("IP0,0,1,1;");
             hp.Append("JS").Append(FormatHpgl(jsX)).Append(",").Append(FormatHpgl(jsY)).Append(";");
-			hp.Append("JD5,5;");
+            hp.Append("JD5,5;");
 
-			// Paths are emitted in the order they were collected from the FC layers.
-			for (int i = 0; i < cutShapes.Count; i++)
-				AppendShapeToHpgl(hp, bounds, pageUnit, cutShapes[i], 0, ConvertMmToDocUnit(curveToleranceMm, pageUnit));
+            // Paths are emitted in the order they were collected from the FC layers.
+            for (int i = 0; i < cutShapes.Count; i++)
+                AppendShapeToHpgl(hp, bounds, pageUnit, cutShapes[i], 0, ConvertMmToDocUnit(curveToleranceMm, pageUnit));
 
             hp.Append("JR0,1,1;");
             hp.Append("JE;");
             string hpglText = hp.ToString();
 
-            // ---- 8. Stage and commit to DT -----------------------------
             string parentName = ".mirevik_staging_" + Guid.NewGuid().ToString("N");
             string parentDir = Path.Combine(dtPath, parentName);
             string stagedDir = Path.Combine(parentDir, id.ToString(CultureInfo.InvariantCulture));
@@ -167,7 +157,6 @@ namespace Mirevik.Corel.PanelLauncher
                 TryDeleteDirectory(parentDir);
             }
 
-            // ---- 9. Persist settings ------------------------------------
             settings["rangeStart"] = rangeStart.ToString(CultureInfo.InvariantCulture);
             settings["rangeEnd"] = rangeEnd.ToString(CultureInfo.InvariantCulture);
             settings["dtPath"] = dtPath;
@@ -178,7 +167,6 @@ namespace Mirevik.Corel.PanelLauncher
             settings["lastId"] = id.ToString(CultureInfo.InvariantCulture);
             SaveSettingsIni(settingsPath, settings);
 
-            // ---- 10. Summary --------------------------------------------
             return new DesignerGenerateResult
             {
                 Id = id,

@@ -1,4 +1,3 @@
-using System;
 using System.Threading.Tasks;
 using Newtonsoft.Json.Linq;
 
@@ -8,5 +7,5 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
     /// Handlers receive the raw payload token and may complete asynchronously with any result
     /// object.
     /// </summary>
-    internal delegate Task<Object> HostCommandHandler(JToken payload, HostCommandContext ctx);
+    internal delegate Task<object> HostCommandHandler(JToken payload, HostCommandContext ctx);
 }

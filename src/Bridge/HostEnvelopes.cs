@@ -1,4 +1,3 @@
-using System;
 using Newtonsoft.Json.Linq;
 
 namespace Mirevik.Corel.PanelLauncher.Bridge
@@ -9,7 +8,7 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
     internal sealed class HostCommandEnvelope
     {
         public int Id { get; set; }
-        public String Cmd { get; set; }
+        public string Cmd { get; set; }
         public JToken Payload { get; set; }
     }
 
@@ -20,10 +19,10 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
     internal sealed class HostResponseEnvelope
     {
         public int Id { get; set; }
-        public Boolean Ok { get; set; }
-        public Object Data { get; set; }
-        public String Error { get; set; }
-        public String Message { get; set; }
+        public bool Ok { get; set; }
+        public object Data { get; set; }
+        public string Error { get; set; }
+        public string Message { get; set; }
     }
 
     /// <summary>
@@ -31,7 +30,7 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
     /// </summary>
     internal sealed class HostEventEnvelope
     {
-        public String Event { get; set; }
-        public Object Payload { get; set; }
+        public string Event { get; set; }
+        public object Payload { get; set; }
     }
 }

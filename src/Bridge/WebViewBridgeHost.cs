@@ -6,10 +6,10 @@ using Newtonsoft.Json.Serialization;
 
 namespace Mirevik.Corel.PanelLauncher.Bridge
 {
-    // Mediatore fra il renderer (window.chrome.webview.postMessage / message)
-    // e il HostCommandDispatcher.
+    // Mediates between the renderer (window.chrome.webview.postMessage / message)
+    // and the HostCommandDispatcher.
     //
-    // Logging: ogni richiesta (REQ) e risposta (RES) è tracciata in PanelLauncherLog.
+    // Logging: every request (REQ) and response (RES) is traced in PanelLauncherLog.
     internal sealed class WebViewBridgeHost
     {
         /// <summary>
@@ -22,8 +22,8 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
             NullValueHandling = NullValueHandling.Ignore
         };
 
-        // Limit lunghezza payload loggato per evitare log giganti.
-        private const Int32 LogPayloadMaxChars = 512;
+        // Caps the logged payload length so the log does not grow huge.
+        private const int LogPayloadMaxChars = 512;
 
         private readonly CoreWebView2 _core;
         private readonly HostCommandDispatcher _dispatcher;
@@ -45,11 +45,11 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
             try { _core.WebMessageReceived -= OnWebMessageReceived; } catch { /* best effort */ }
         }
 
-        // Spinge un evento host->JS verso il renderer.
-        public Boolean PostEvent(String eventName, Object payload)
+        // Pushes a host->JS event to the renderer.
+        public bool PostEvent(string eventName, object payload)
         {
             // Null or empty event names are rejected without posting, returning false.
-            if (String.IsNullOrEmpty(eventName)) return false;
+            if (string.IsNullOrEmpty(eventName)) return false;
             HostEventEnvelope envelope = new HostEventEnvelope
             {
                 Event = eventName,
@@ -62,9 +62,9 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
         /// Async void event handler: an exception thrown by DispatchAsync is not caught here and
         /// escapes to the synchronization context.
         /// </summary>
-        private async void OnWebMessageReceived(Object sender, CoreWebView2WebMessageReceivedEventArgs e)
+        private async void OnWebMessageReceived(object sender, CoreWebView2WebMessageReceivedEventArgs e)
         {
-            String json;
+            string json;
             try { json = e.WebMessageAsJson; }
             catch (Exception ex)
             {
@@ -72,7 +72,7 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
                 return;
             }
 
-            if (String.IsNullOrEmpty(json))
+            if (string.IsNullOrEmpty(json))
             {
                 PanelLauncherLog.Warn("WebMessageReceived: empty payload.");
                 return;
@@ -94,7 +94,7 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
                 return;
             }
 
-            if (envelope == null || String.IsNullOrEmpty(envelope.Cmd))
+            if (envelope == null || string.IsNullOrEmpty(envelope.Cmd))
             {
                 PanelLauncherLog.Warn("WebMessageReceived: envelope missing cmd. raw=" + Shorten(json));
                 // Keeps the parsed id when the envelope exists so the page can still resolve that
@@ -120,10 +120,10 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
             PostEnvelope(response);
         }
 
-        private Boolean PostEnvelope(Object envelope)
+        private bool PostEnvelope(object envelope)
         {
-            // CoreWebView2.PostWebMessageAsJson richiede thread UI: marshalla
-            // se siamo su un altro thread.
+            // CoreWebView2.PostWebMessageAsJson needs the UI thread: marshal
+            // when called from another thread.
             if (!_uiDispatcher.CheckAccess())
             {
                 // Re-enters PostEnvelope on the UI thread at Send priority and blocks the caller
@@ -132,7 +132,7 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
                 catch (Exception ex) { PanelLauncherLog.Error("PostEnvelope dispatcher invoke failed.", ex); return false; }
             }
 
-            String json;
+            string json;
             try { json = JsonConvert.SerializeObject(envelope, JsonSettings); }
             catch (Exception ex) { PanelLauncherLog.Error("Serialize envelope failed.", ex); return false; }
 
@@ -142,9 +142,9 @@ namespace Mirevik.Corel.PanelLauncher.Bridge
             catch (Exception ex) { PanelLauncherLog.Error("PostWebMessageAsJson failed.", ex); return false; }
         }
 
-        private static String Shorten(String s)
+        private static string Shorten(string s)
         {
-            if (String.IsNullOrEmpty(s)) return "<empty>";
+            if (string.IsNullOrEmpty(s)) return "<empty>";
             if (s.Length > LogPayloadMaxChars) return s.Substring(0, LogPayloadMaxChars) + "…(+" + (s.Length - LogPayloadMaxChars) + ")";
             return s;
         }
