@@ -78,16 +78,16 @@ namespace Mirevik.Corel.PanelLauncher
                 attempts.Add(() => TrySpotMethod("color.SpotAssignByName(" + captured + ",mirevik)", detail,
                     () =>
                     {
-                        dynamic color0 = _app.CreateColor();
-                        color0.SpotAssignByName(captured, "mirevik", 100);
-                        return color0;
+                        dynamic color = _app.CreateColor();
+                        color.SpotAssignByName(captured, "mirevik", 100);
+                        return color;
                     }));
                 attempts.Add(() => TrySpotMethod("color.SpotAssign(" + captured + ",0)", detail,
                     () =>
                     {
-                        dynamic color1 = _app.CreateColor();
-                        color1.SpotAssign(captured, 0, 100);
-                        return color1;
+                        dynamic color = _app.CreateColor();
+                        color.SpotAssign(captured, 0, 100);
+                        return color;
                     }));
             }
 

@@ -93,7 +93,7 @@ namespace Mirevik.Corel.PanelLauncher
 
         private static string SettingsFilePath()
         {
-            string dir = Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), "Mimaki_IDCut");
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Mimaki_IDCut");
             Directory.CreateDirectory(dir);
             return Path.Combine(dir, "settings.ini");
         }

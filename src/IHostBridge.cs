@@ -143,9 +143,9 @@ namespace Mirevik.Corel.PanelLauncher
     }
 
     /// <summary>
-    /// Lets <see cref="PanelBridge"/> talk to the running CorelDRAW application
-    /// without coupling to a specific Corel object model. <see cref="CorelHostBridge"/>
-    /// is the implementation backed by a live application reference.
+    /// Lets the panel's commands (<see cref="Bridge.HostCommands"/>) talk to the running
+    /// CorelDRAW application without coupling to a specific Corel object model.
+    /// <see cref="CorelHostBridge"/> is the implementation backed by a live application reference.
     /// </summary>
     internal interface IHostBridge
     {
